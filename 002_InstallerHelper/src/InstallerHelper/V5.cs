@@ -103,7 +103,7 @@ namespace InstallerHelper
                 }
             }
 
-            value = folderPath + "\\" + fileName + ".txt";
+            value = Path.Combine(folderPath, fileName + ".txt");
             if (!File.Exists(value))
             {
                 return "";
@@ -261,7 +261,6 @@ namespace InstallerHelper
                                 continue;
                             }
 
-                            cmpVer = num;
                             var researchPath = string.Format("{0}\\{1}", v5Dir, subKey);
                             using(var rkV5 = Registry.LocalMachine.OpenSubKey(researchPath))
                             {
@@ -279,6 +278,7 @@ namespace InstallerHelper
                                 if (!string.IsNullOrEmpty(dest_osds) && Directory.Exists(dest_osds))
                                 {
                                     recentValue = dest_osds;
+                                    cmpVer = num;
                                 }
                             }
                         }
