@@ -29,7 +29,7 @@ typedef struct
 static char connections[MAX_CONNECTIONS][MAX_NAME];
 
 /* UTF-16 to UTF-8 (characters of the basic plane); NULL gives "" */
-static const char *utf8(const uint16_t *text, char *out)
+static void utf8(const uint16_t *text, char *out)
 {
     size_t n = 0;
     for (; text != NULL && *text != 0 && n + 3 < MAX_NAME; text++)
@@ -52,7 +52,6 @@ static const char *utf8(const uint16_t *text, char *out)
         }
     }
     out[n] = 0;
-    return out;
 }
 
 static int find(const char *name)
@@ -81,9 +80,10 @@ int WNetAddConnection2W(const NetResource *resource, const uint16_t *password, c
     {
         return ERROR_ALREADY_ASSIGNED;
     }
-    int free_slot;
-    for (free_slot = 0; free_slot < MAX_CONNECTIONS && connections[free_slot][0] != 0; free_slot++)
+    int free_slot = 0;
+    while (free_slot < MAX_CONNECTIONS && connections[free_slot][0] != 0)
     {
+        free_slot++;
     }
     if (free_slot == MAX_CONNECTIONS)
     {

@@ -33,11 +33,11 @@ namespace Tests
             return Directory.CreateDirectory(Path.Combine(root, Path.Combine(names))).FullName;
         }
 
-        private string File(string text, params string[] names)
+        private string WriteFile(string text, params string[] names)
         {
             var path = Path.Combine(root, Path.Combine(names));
             Directory.CreateDirectory(Path.GetDirectoryName(path));
-            System.IO.File.WriteAllText(path, text);
+            File.WriteAllText(path, text);
             return path;
         }
 
@@ -54,7 +54,7 @@ namespace Tests
         {
             Assert.True(ProE.CreateProtkDatForProE(root, version));
 
-            var text = System.IO.File.ReadAllText(Path.Combine(Common.GetPluginFolderPath(), "Creo", version, "protk.dat"));
+            var text = File.ReadAllText(Path.Combine(Common.GetPluginFolderPath(), "Creo", version, "protk.dat"));
             Assert.Contains("EXEC_FILE " + Path.Combine(root, "Creo_" + version, "dll", "PDMProe.dll") + Environment.NewLine, text);
             Assert.Contains("TEXT_DIR " + Path.Combine(root, "Creo_" + version, "text_fbt") + Environment.NewLine, text);
         }
@@ -67,7 +67,7 @@ namespace Tests
             Assert.Equal(installDir, ProE.GetProeInstallDir(version));
             Assert.Equal("", ProE.GetProe1BatPath(version));
 
-            var bat = File("", "proe", "bin", "proe1.bat");
+            var bat = WriteFile("", "proe", "bin", "proe1.bat");
             Assert.Equal(bat, ProE.GetProe1BatPath(version));
             Assert.Equal("", ProE.GetProeInstallDir(version + "X"));
             Assert.Equal("", ProE.GetProe1BatPath(version + "X"));
@@ -83,13 +83,13 @@ namespace Tests
 
             Assert.Equal(creo2, ProE.GetCreoInstallDir("2.0"));
             Assert.Equal("", ProE.GetParametric1BatPath("2.0"));
-            var bat2 = File("", "creo2", "bin", "parametric.bat");
+            var bat2 = WriteFile("", "creo2", "bin", "parametric.bat");
             Assert.Equal(bat2, ProE.GetParametric1BatPath("2.0"));
 
             Assert.Equal(creo1, ProE.GetCreoInstallDir("1.0"));
-            File("", "creo1", "bin", "parametric.bat");
+            WriteFile("", "creo1", "bin", "parametric.bat");
             Assert.Equal("", ProE.GetParametric1BatPath("1.0"));
-            var bat1 = File("", "creo1", "bin", "parametric1.bat");
+            var bat1 = WriteFile("", "creo1", "bin", "parametric1.bat");
             Assert.Equal(bat1, ProE.GetParametric1BatPath("1.0"));
 
             Assert.Equal("", ProE.GetCreoInstallDir("3.0"));
@@ -144,19 +144,19 @@ namespace Tests
             Assert.Equal("", V5.GetDefaultEnvFilePath(osds));
 
             var envDir = Folder("CATEnv");
-            File("old" + Environment.NewLine + envDir + Environment.NewLine, "win_b64", "EnvDir.txt");
-            File("CATIA.V5R27.B27" + Environment.NewLine + "CATIA.V5R28.B28", "win_b64", "EnvName.txt");
+            WriteFile("old" + Environment.NewLine + envDir + Environment.NewLine, "win_b64", "EnvDir.txt");
+            WriteFile("CATIA.V5R27.B27" + Environment.NewLine + "CATIA.V5R28.B28", "win_b64", "EnvName.txt");
             Assert.Equal(envDir, V5.GetDefaultEnvDir(osds));
             Assert.Equal("", V5.GetDefaultEnvFilePath(osds));
 
-            var envFile = File("", "CATEnv", "CATIA.V5R28.B28.txt");
+            var envFile = WriteFile("", "CATEnv", "CATIA.V5R28.B28.txt");
             Assert.Equal(envFile, V5.GetDefaultEnvFilePath(osds));
         }
 
         [Fact]
         public void MergeEnvText_ExtendsPathLinesForEachInstallDir()
         {
-            var baseEnv = File(string.Join(Environment.NewLine,
+            var baseEnv = WriteFile(string.Join(Environment.NewLine,
                 "CATInstallPath=C:\\V5",
                 "CATDLLPath=C:\\V5\\code\\bin",
                 "CATDictionaryPath=C:\\V5\\code\\dictionary",
@@ -182,7 +182,7 @@ namespace Tests
                 "catknowledgepath=C:\\V5\\resources\\knowledge;D:\\A\\resources\\knowledge;D:\\B\\resources\\knowledge",
                 "PATH=C:\\V5\\code\\bin;D:\\A\\code\\bin;D:\\B\\code\\bin",
                 "CATReferenceSettingPath=",
-            }, System.IO.File.ReadAllLines(Path.Combine(root, "env", "New.txt")));
+            }, File.ReadAllLines(Path.Combine(root, "env", "New.txt")));
         }
 
         [Fact]
@@ -192,10 +192,10 @@ namespace Tests
             var envDir = Folder("env");
             Assert.False(V5.CreateOrMergeEnvTextForV5(Path.Combine(root, "fbt"), osds, envDir, "New.txt", ""));
 
-            System.IO.File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "setcatenv.exe"), Path.Combine(Folder("osds", "code", "bin"), "setcatenv.exe"));
+            File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "setcatenv.exe"), Path.Combine(Folder("osds", "code", "bin"), "setcatenv.exe"));
             Assert.True(V5.CreateOrMergeEnvTextForV5(Path.Combine(root, "fbt"), osds, envDir, "New.txt", Path.Combine(root, "none.txt")));
 
-            Assert.Contains("CATDLLPath=" + osds + "\\code\\bin;" + Path.Combine(root, "fbt") + "\\code\\bin", System.IO.File.ReadAllLines(Path.Combine(envDir, "New.txt")));
+            Assert.Contains("CATDLLPath=" + osds + "\\code\\bin;" + Path.Combine(root, "fbt") + "\\code\\bin", File.ReadAllLines(Path.Combine(envDir, "New.txt")));
         }
 
         [Theory]
@@ -204,13 +204,13 @@ namespace Tests
         public void CreateOrMergeEnvTextForUcpV5_WritesCyviraEnvFileForTheOsFolder(string osFolder)
         {
             var osds = Folder("B28", osFolder);
-            var baseEnv = File("CATDLLPath=C:\\V5\\code\\bin", "base.txt");
+            var baseEnv = WriteFile("CATDLLPath=C:\\V5\\code\\bin", "base.txt");
 
             Assert.True(V5.CreateOrMergeEnvTextForUcpV5(root, osds + "\\", version, baseEnv));
 
             var ucp = Path.Combine(Common.GetPluginFolderPath(), "CATIAV5", version, "CYVIRA_CATIAV5_UCP_" + version + ".txt");
             Assert.Equal("CATDLLPath=C:\\V5\\code\\bin;" + Path.Combine(root, "CATIAV5_" + version, "FBT", osFolder) + "\\code\\bin",
-                System.IO.File.ReadAllText(ucp).TrimEnd());
+                File.ReadAllText(ucp).TrimEnd());
         }
     }
 }
