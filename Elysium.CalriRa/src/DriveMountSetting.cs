@@ -177,7 +177,7 @@ namespace Elysium.CalriRa
         {
             int rc = WNetCancelConnection2(string.IsNullOrEmpty(driveLetter) ? uncPath : driveLetter, 0, true);
 
-            if (rc == 0x0)
+            if ((ErrorCode)rc == ErrorCode.NO_ERROR)
             {
                 message = "";
                 return true;

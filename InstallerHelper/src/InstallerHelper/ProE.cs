@@ -14,9 +14,6 @@ namespace InstallerHelper
          */
         public static bool CreateProtkDatForProE(string installDir, string version)
         {
-            // 構成をインストールさせるフォルダ
-            var proeDir = Path.Combine(installDir, "Proe" + version);
-
             // Protk.datファイルの保存先Folderを作成しPathを返す
             var protkFilepath = Path.Combine(PrepareProePluginFolder(version), "protk.dat");
             var text = new StringBuilder();
