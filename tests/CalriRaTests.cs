@@ -8,7 +8,7 @@ using Xunit;
 namespace Tests
 {
     /// <summary>
-    /// Elysium.CalriRa's jobs. mpr.dll and advapi32.dll are the stand-ins built from stubs/; the event
+    /// Tests of Elysium.CalriRa. mpr.dll and advapi32.dll are the stand-ins built from stubs/; the event
     /// log is Mono's, in the folder that MONO_EVENTLOG_TYPE=local:&lt;dir&gt; names.
     /// </summary>
     public class CalriRaTests

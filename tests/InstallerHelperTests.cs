@@ -7,7 +7,7 @@ using Xunit;
 namespace Tests
 {
     /// <summary>
-    /// InstallerHelper's jobs, with the registry keys and folders that an installed CAD system
+    /// Tests of InstallerHelper, with the registry keys and folders that an installed CAD system
     /// leaves. The registry is Mono's, in the folder that MONO_REGISTRY_PATH names.
     /// </summary>
     public class InstallerHelperTests : IDisposable
